@@ -40,8 +40,6 @@ namespace Puzzlix
         // 2 for initializing
         int gameState;
 
-        // variable that holds the screenshot
-        ResolveTexture2D screenshot;
         bool takeScreenshot;
 
         GamerServicesComponent gamerservices;
@@ -86,11 +84,6 @@ namespace Puzzlix
             this.Components.Add(new GamerServicesComponent(this));
             // The component just added is the last one in the collection.
             gamerservices = Components.Last() as GamerServicesComponent;
-
-            screenshot = new ResolveTexture2D(GraphicsDevice,
-                GraphicsDevice.PresentationParameters.BackBufferWidth,
-                GraphicsDevice.PresentationParameters.BackBufferHeight,
-                1, SurfaceFormat.Color);
 
             SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
             SignedInGamer.SignedOut += new EventHandler<SignedOutEventArgs>(SignedInGamer_SignedOut);
@@ -292,9 +285,9 @@ namespace Puzzlix
                 RenderTarget2D tempScreen = new RenderTarget2D(GraphicsDevice,
                     GraphicsDevice.PresentationParameters.BackBufferWidth,
                     GraphicsDevice.PresentationParameters.BackBufferHeight,
-                    1, SurfaceFormat.Color);
+                    false, SurfaceFormat.Color, DepthFormat.None);
 
-                GraphicsDevice.SetRenderTarget(0, tempScreen);
+                GraphicsDevice.SetRenderTarget(tempScreen);
                 GraphicsDevice.Clear(Color.Black);
 
                 spriteBatch.Begin();
@@ -303,17 +296,17 @@ namespace Puzzlix
 
                 spriteBatch.End();
 
-                GraphicsDevice.SetRenderTarget(0, null);
-                // The texture is taken only after the target is released from the device.
-                SharedData.screenshot = tempScreen.GetTexture();
+                GraphicsDevice.SetRenderTarget(null);
+                // The target is used as a texture only after it is released from the device.
+                SharedData.screenshot = tempScreen;
                 
 
                 tempScreen = new RenderTarget2D(GraphicsDevice,
                     GraphicsDevice.PresentationParameters.BackBufferWidth / 4,
                     GraphicsDevice.PresentationParameters.BackBufferHeight / 4,
-                    1, SurfaceFormat.Color);
+                    false, SurfaceFormat.Color, DepthFormat.None);
 
-                GraphicsDevice.SetRenderTarget(0, tempScreen);
+                GraphicsDevice.SetRenderTarget(tempScreen);
 
                 spriteBatch.Begin();
 
@@ -321,9 +314,9 @@ namespace Puzzlix
 
                 spriteBatch.End();
 
-                GraphicsDevice.SetRenderTarget(0, null);
+                GraphicsDevice.SetRenderTarget(null);
 
-                SharedData.screenshot = tempScreen.GetTexture();
+                SharedData.screenshot = tempScreen;
                 SharedData.ScreenshotTaken = true;
 
                 takeScreenshot = false;

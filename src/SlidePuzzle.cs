@@ -565,8 +565,6 @@ namespace Puzzlix
 					if (startingSong)
 					{
 						startingSong = false;
-						VisualizationData v = new VisualizationData();
-						MediaPlayer.GetVisualizationData(v);
 					}
 				}
 			}
