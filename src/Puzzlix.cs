@@ -234,6 +234,10 @@ namespace Puzzlix
             {
                 SharedData.settings = new Settings(SharedData.gameSettings);
             }
+
+            // With no pad connected, the keyboard stands in for pad one.
+            SharedData.keyboardOnly = SharedData.ConnectedControllers == 0;
+            SharedData.keyboardState = ReadKeyboard();
             
             switch (gameState)
             {
@@ -253,6 +257,33 @@ namespace Puzzlix
             }
 
             base.Update(gameTime);
+        }
+
+        /// <summary>
+        /// Arrows are the D-pad; A, B, X and Y those buttons; Enter is Start; Page Up and Page Down
+        /// are the left and right triggers, full while held.
+        /// </summary>
+        private static GamePadState2 ReadKeyboard()
+        {
+            KeyboardState keys = Keyboard.GetState();
+            GamePadState2 state = new GamePadState2();
+            state.DPad.Up = KeyButton(keys, Keys.Up);
+            state.DPad.Down = KeyButton(keys, Keys.Down);
+            state.DPad.Left = KeyButton(keys, Keys.Left);
+            state.DPad.Right = KeyButton(keys, Keys.Right);
+            state.Buttons.A = KeyButton(keys, Keys.A);
+            state.Buttons.B = KeyButton(keys, Keys.B);
+            state.Buttons.X = KeyButton(keys, Keys.X);
+            state.Buttons.Y = KeyButton(keys, Keys.Y);
+            state.Buttons.Start = KeyButton(keys, Keys.Enter);
+            state.Triggers.Left = keys.IsKeyDown(Keys.PageUp) ? 1 : 0;
+            state.Triggers.Right = keys.IsKeyDown(Keys.PageDown) ? 1 : 0;
+            return state;
+        }
+
+        private static ButtonState KeyButton(KeyboardState keys, Keys key)
+        {
+            return keys.IsKeyDown(key) ? ButtonState.Pressed : ButtonState.Released;
         }
 
         void SignedInGamer_SignedIn(object sender, SignedInEventArgs e)
