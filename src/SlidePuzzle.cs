@@ -263,7 +263,6 @@ namespace Puzzlix
 		{
 			int i, j, k;
 			int direction = 0;
-			j = k = 0;
 			List<Point> pointList = new List<Point>();
 			List<Point> randomList = new List<Point>();
 			for (i = 0; i < subDivisions; i++)
@@ -282,6 +281,8 @@ namespace Puzzlix
 				pointList.Remove(randomList.Last());
 			}
 
+			// The loops above leave j at subDivisions, one past the board.
+			j = k = 0;
 			while (randomList.Count > 0)
 			{
 				// Two moves, column then row, take the hole to the listed point; each MoveAlong
