@@ -1,11 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Xunit;
@@ -166,14 +168,109 @@ namespace Puzzlix.Tests
         /// </summary>
         public void Choose(string text)
         {
+            WaitFor(() => Array.IndexOf(Items, text) >= 0);
             int target = Array.IndexOf(Items, text);
-            Assert.True(target >= 0, text + " is not in the menu");
             while (SelItem != target)
             {
                 int from = SelItem;
                 HoldUntil("Down", () => SelItem != from);
             }
             Press("a");
+        }
+
+        public int PuzzleState { get { return Get<int>(Puzzle, "gameState"); } }
+
+        public object Board(int player)
+        {
+            return ((Array)Get(Puzzle, "players")).GetValue(player);
+        }
+
+        /// <summary>
+        /// Start Game, then the difficulty, then the picture, from the main menu.
+        /// </summary>
+        public void OpenPuzzle(string difficulty, int picture)
+        {
+            Choose("Start Game");
+            Choose(difficulty);
+            Choose("Puzzle " + picture);
+            WaitFor(() => State == 1 && Puzzle != null);
+        }
+
+        /// <summary>
+        /// Joins with [A] and begins with [START].
+        /// </summary>
+        public void JoinAndBegin()
+        {
+            Press("a");
+            WaitFor(() => Get<int>(Puzzle, "playerCount") == 1);
+            Press("Return");
+            WaitFor(() => PuzzleState == 1);
+        }
+
+        public void SelectCell(object board, int x, int y)
+        {
+            while (Get<int>(board, "sX") != x)
+            {
+                int from = Get<int>(board, "sX");
+                Press(from < x ? "Right" : "Left");
+                WaitFor(() => Get<int>(board, "sX") != from);
+            }
+            while (Get<int>(board, "sY") != y)
+            {
+                int from = Get<int>(board, "sY");
+                Press(from < y ? "Down" : "Up");
+                WaitFor(() => Get<int>(board, "sY") != from);
+            }
+        }
+
+        /// <summary>
+        /// Plays the first board to its solved layout, one tile a move: the shortest way is found
+        /// breadth first, then each move selects the tile beside the hole and presses [A].
+        /// </summary>
+        public void PlayToWin()
+        {
+            object board = Board(0);
+            int n = Get<int>(Puzzle, "subDivisions");
+            Rectangle[,] original = Get<Rectangle[,]>(Puzzle, "originalSections");
+            Rectangle[,] sections = Get<Rectangle[,]>(board, "sections");
+            char hole = (char)('a' + n * n - 1);
+            char[] start = new char[n * n];
+            for (int k = 0; k < n * n; k++)
+                for (int cell = 0; cell < n * n; cell++)
+                    if (sections[cell % n, cell / n] == original[k % n, k / n])
+                        start[cell] = (char)('a' + k);
+            start[Get<int>(board, "pY") * n + Get<int>(board, "pX")] = hole;
+
+            string goal = new string(Enumerable.Range(0, n * n).Select(k => (char)('a' + k)).ToArray());
+            Dictionary<string, string> from = new Dictionary<string, string>();
+            Queue<string> queue = new Queue<string>();
+            from[new string(start)] = null;
+            queue.Enqueue(new string(start));
+            while (!from.ContainsKey(goal))
+            {
+                string layout = queue.Dequeue();
+                int h = layout.IndexOf(hole);
+                foreach (int t in new[] { h - n, h + n, h % n > 0 ? h - 1 : -1, h % n < n - 1 ? h + 1 : -1 })
+                {
+                    if (t < 0 || t >= n * n)
+                        continue;
+                    char[] next = layout.ToCharArray();
+                    next[h] = next[t];
+                    next[t] = hole;
+                    if (from.TryAdd(new string(next), layout))
+                        queue.Enqueue(new string(next));
+                }
+            }
+            List<int> moves = new List<int>();
+            for (string layout = goal; from[layout] != null; layout = from[layout])
+                moves.Insert(0, layout.IndexOf(hole));
+
+            foreach (int cell in moves)
+            {
+                SelectCell(board, cell % n, cell / n);
+                Press("a");
+                WaitFor(() => Get<int>(board, "pX") == cell % n && Get<int>(board, "pY") == cell / n);
+            }
         }
 
         static void Xdo(string args)
