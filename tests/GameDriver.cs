@@ -50,6 +50,8 @@ namespace Puzzlix.Tests
         }
 
         public Puzzlix Game;
+        // When set, presses go to this pad in place of the keyboard.
+        public VirtualPad Pad;
         readonly ManualResetEventSlim ended = new ManualResetEventSlim();
         Exception failure;
 
@@ -134,15 +136,12 @@ namespace Puzzlix.Tests
         /// <summary>
         /// A press and release, held long enough for the game to read both.
         /// </summary>
-        public void Press(string key, int count = 1)
+        public void Press(string key)
         {
-            for (int i = 0; i < count; i++)
-            {
-                Xdo("keydown " + key);
-                Thread.Sleep(80);
-                Xdo("keyup " + key);
-                Thread.Sleep(80);
-            }
+            Set(key, true);
+            Thread.Sleep(80);
+            Set(key, false);
+            Thread.Sleep(80);
         }
 
         /// <summary>
@@ -151,14 +150,14 @@ namespace Puzzlix.Tests
         /// </summary>
         public void HoldUntil(string key, Func<bool> done)
         {
-            Xdo("keydown " + key);
+            Set(key, true);
             try
             {
                 WaitFor(done);
             }
             finally
             {
-                Xdo("keyup " + key);
+                Set(key, false);
                 Thread.Sleep(80);
             }
         }
@@ -266,11 +265,36 @@ namespace Puzzlix.Tests
                 moves.Insert(0, layout.IndexOf(hole));
 
             foreach (int cell in moves)
-            {
-                SelectCell(board, cell % n, cell / n);
-                Press("a");
-                WaitFor(() => Get<int>(board, "pX") == cell % n && Get<int>(board, "pY") == cell / n);
-            }
+                Slide(board, cell % n, cell / n);
+        }
+
+        /// <summary>
+        /// Selects the cell and presses [A], which slides the tiles up to it into the hole.
+        /// </summary>
+        public void Slide(object board, int x, int y)
+        {
+            SelectCell(board, x, y);
+            Press("a");
+            WaitFor(() => Get<int>(board, "pX") == x && Get<int>(board, "pY") == y);
+        }
+
+        /// <summary>
+        /// Attaches a pad and waits until the game counts it.
+        /// </summary>
+        public VirtualPad AttachPad()
+        {
+            int connected = SharedData.ConnectedControllers;
+            Pad = new VirtualPad();
+            WaitFor(() => SharedData.ConnectedControllers == connected + 1 && !SharedData.keyboardOnly);
+            return Pad;
+        }
+
+        void Set(string key, bool down)
+        {
+            if (Pad != null)
+                Pad.Set(key, down);
+            else
+                Xdo((down ? "keydown " : "keyup ") + key);
         }
 
         static void Xdo(string args)
