@@ -10,6 +10,7 @@ using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -134,12 +135,22 @@ namespace Puzzlix.Tests
         }
 
         /// <summary>
-        /// A press and release, held long enough for the game to read both.
+        /// A press and release: held until the menu or puzzle that reads input has stored the
+        /// button as pressed, then let go.
         /// </summary>
         public void Press(string key)
         {
+            object reader = State == 1 ? Puzzle : Menu;
+            int slot = Pad == null ? 0 : Pad.Index;
             Set(key, true);
-            Thread.Sleep(80);
+            WaitFor(() =>
+            {
+                GamePadState2 seen = Get<GamePadState2[]>(reader, "oldState")[slot];
+                if (seen == null)
+                    return false;
+                object group = key.Length == 1 || key == "Return" ? (object)seen.Buttons : seen.DPad;
+                return (ButtonState)Get(group, key == "Return" ? "Start" : key.Length == 1 ? key.ToUpper() : key) == ButtonState.Pressed;
+            });
             Set(key, false);
             Thread.Sleep(80);
         }
@@ -284,7 +295,8 @@ namespace Puzzlix.Tests
         public VirtualPad AttachPad()
         {
             int connected = SharedData.ConnectedControllers;
-            Pad = new VirtualPad();
+            // MonoGame gives a new pad the lowest free player index.
+            Pad = new VirtualPad { Index = connected };
             WaitFor(() => SharedData.ConnectedControllers == connected + 1 && !SharedData.keyboardOnly);
             return Pad;
         }

@@ -18,6 +18,7 @@ namespace Puzzlix.Tests
             "LeftShoulder", "RightShoulder", "Up", "Down", "Left", "Right" };
 
         readonly IntPtr joystick;
+        public int Index;
 
         static VirtualPad()
         {
