@@ -36,13 +36,12 @@ namespace Puzzlix.Tests
         /// Points the home folder, and so the storage device, at an empty folder and sets the
         /// trial back on.
         /// </summary>
-        public static string NewHome()
+        public static void NewHome()
         {
             string home = Path.Combine(Path.GetTempPath(), "puzzlix-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
             Guide.IsTrialMode = true;
-            return home;
         }
 
         public static string SettingsFile
