@@ -269,12 +269,11 @@ namespace Puzzlix
 			{
 				for (j = 0; j < subDivisions; j++)
 				{
-					randomList.Add(new Point(i, j));
+					pointList.Add(new Point(i, j));
 				}
 			}
 
-			// pointList is empty here, so this loop never runs and randomList keeps the row-major
-			// order built above.
+			// Moves the points into randomList in random order.
 			for (i = pointList.Count - 1; i >= 0; i--)
 			{
 				randomList.Add(pointList[randNo.Next(0, i)]);
@@ -297,9 +296,7 @@ namespace Puzzlix
 					{
 						while (j == pX)
 						{
-							// Random.Next's upper bound is exclusive, so the pick is
-							// 0..subDivisions-2 and the last column is never chosen here.
-							j = randNo.Next(0, subDivisions - 1);
+							j = randNo.Next(0, subDivisions);
 						}
 						k = pY;
 					}
@@ -308,7 +305,7 @@ namespace Puzzlix
 						j = pX;
 						while (k == pY)
 						{
-							k = randNo.Next(0, subDivisions - 1);
+							k = randNo.Next(0, subDivisions);
 						}
 					}
 					direction = 1 - direction;
