@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Storage;
@@ -104,6 +106,37 @@ namespace Puzzlix.Tests
             // The copy shares nothing with the source.
             jagged[2][3] = Rectangle.Empty;
             Assert.Equal(new Rectangle(2, 3, 20, 30), flat[2, 3]);
+        }
+    }
+
+    public class SlidePuzzleTests
+    {
+        [Fact]
+        public void AShuffleGivesManyBoardsWithTheHoleBottomRightAndTheOtherTilesOnceEach()
+        {
+            GameDriver.NewHome();
+            using (GameDriver game = new GameDriver())
+            {
+                game.OpenPuzzle("Easy", 1);
+                // On the join screen nothing else draws from the puzzle's random numbers.
+                SlidePuzzle puzzle = (SlidePuzzle)game.Puzzle;
+                Rectangle[,] solved = GameDriver.Get<Rectangle[,]>(puzzle, "originalSections");
+                Assert.Equal(3, solved.GetLength(0));
+                Rectangle[] others = solved.Cast<Rectangle>().Where(r => r != solved[2, 2]).ToArray();
+                HashSet<string> boards = new HashSet<string>();
+                for (int n = 0; n < 50; n++)
+                {
+                    Rectangle[,] sections = (Rectangle[,])solved.Clone();
+                    int pX = 2, pY = 2;
+                    puzzle.Randomize(ref sections, ref pX, ref pY);
+                    Assert.Equal((2, 2), (pX, pY));
+                    Rectangle[] tiles = sections.Cast<Rectangle>().Take(8).ToArray();
+                    Assert.Equal(8, tiles.Distinct().Count());
+                    Assert.True(others.ToHashSet().SetEquals(tiles));
+                    boards.Add(string.Join(" ", tiles));
+                }
+                Assert.True(boards.Count > 8, boards.Count + " different boards");
+            }
         }
     }
 
