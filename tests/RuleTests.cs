@@ -122,7 +122,7 @@ namespace Puzzlix.Tests
                 SlidePuzzle puzzle = (SlidePuzzle)game.Puzzle;
                 Rectangle[,] solved = GameDriver.Get<Rectangle[,]>(puzzle, "originalSections");
                 Assert.Equal(3, solved.GetLength(0));
-                Rectangle[] others = solved.Cast<Rectangle>().Where(r => r != solved[2, 2]).ToArray();
+                HashSet<Rectangle> others = solved.Cast<Rectangle>().Where(r => r != solved[2, 2]).ToHashSet();
                 HashSet<string> boards = new HashSet<string>();
                 for (int n = 0; n < 50; n++)
                 {
@@ -132,7 +132,7 @@ namespace Puzzlix.Tests
                     Assert.Equal((2, 2), (pX, pY));
                     Rectangle[] tiles = sections.Cast<Rectangle>().Take(8).ToArray();
                     Assert.Equal(8, tiles.Distinct().Count());
-                    Assert.True(others.ToHashSet().SetEquals(tiles));
+                    Assert.True(others.SetEquals(tiles));
                     boards.Add(string.Join(" ", tiles));
                 }
                 Assert.True(boards.Count > 8, boards.Count + " different boards");
