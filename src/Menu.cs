@@ -685,21 +685,32 @@ namespace Puzzlix
                         {
                             string filename = SharedData.settings.Saves[i];
                             SaveGame currentsave;
-                            FileStream stream = File.OpenRead(Path.Combine(container.Path, filename));
+                            FileStream stream = null;
                             currentsave = new SaveGame();
-                            // A file that fails to deserialize is skipped. Reading then goes on
-                            // with the other saves.
+                            // A file that is gone, fails to deserialize or holds no screenshot is
+                            // skipped, and dropped from the settings' list so that list stays in
+                            // step with saveGames. Reading then goes on with the other saves.
                             try
                             {
+                                stream = File.OpenRead(Path.Combine(container.Path, filename));
                                 currentsave = (SaveGame)serializer.Deserialize(stream);
-                                saveGames.Add(currentsave);
                                 screenies.Add(SharedData.StringToTexture(currentsave.screenshot));
+                                saveGames.Add(currentsave);
                             }
-                            catch { }
-                            stream.Close();
-                            stream.Dispose();
+                            catch
+                            {
+                                SharedData.settings.Saves.RemoveAt(i);
+                            }
+                            if (stream != null)
+                            {
+                                stream.Close();
+                                stream.Dispose();
+                            }
                         }
                         container.Dispose();
+                        // With no save left, the cache stays cleared, as after deleting the last.
+                        if (saveGames.Count == 0)
+                            saveGames = null;
                     }
                 }
             }

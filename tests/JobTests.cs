@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
@@ -249,6 +250,14 @@ namespace Puzzlix.Tests
         public void APaidGameSavesAPausedBoardAndLoadsItBackWithOnePad()
         {
             GameDriver.NewHome();
+            // Listed saves that cannot be shown: one gone, one no save, one with no screenshot.
+            string container = Path.GetDirectoryName(GameDriver.SettingsFile);
+            Directory.CreateDirectory(container);
+            File.WriteAllText(Path.Combine(container, "save-garbage"), "garbage");
+            using (StreamWriter writer = File.CreateText(Path.Combine(container, "save-blank")))
+                new XmlSerializer(typeof(SaveGame)).Serialize(writer, new SaveGame());
+            File.WriteAllText(GameDriver.SettingsFile, "<Root><Sound><Music>True</Music><SFX>True</SFX></Sound>" +
+                "<Saves><Save>save-gone</Save><Save>save-garbage</Save><Save>save-blank</Save></Saves></Root>");
             using (GameDriver game = new GameDriver())
             {
                 Guide.IsTrialMode = false;
@@ -263,7 +272,6 @@ namespace Puzzlix.Tests
                 PresentationParameters screen = game.Game.GraphicsDevice.PresentationParameters;
                 Assert.Equal(screen.BackBufferWidth / 4, SharedData.screenshot.Width);
                 Assert.Equal(screen.BackBufferHeight / 4, SharedData.screenshot.Height);
-                string container = Path.GetDirectoryName(GameDriver.SettingsFile);
                 string firstName = SharedData.settings.Saves[0];
                 Assert.Contains("<SaveGame", File.ReadAllText(Path.Combine(container, firstName)));
                 Assert.Contains("<Save>" + firstName + "</Save>", File.ReadAllText(GameDriver.SettingsFile));
