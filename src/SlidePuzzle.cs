@@ -751,8 +751,9 @@ namespace Puzzlix
 					//Paused
 					for (int i = 0; i < 4; i++)
 					{
-						// Only a connected pad belonging to a joined player can unpause.
-						if (GamePad.GetState(SharedData.IntToPlayerIndex(i)).IsConnected && this.pID(SharedData.IntToPlayerIndex(i)) != -1 &&
+						// Only a connected pad, or the keyboard standing in for pad one, belonging to
+						// a joined player can unpause.
+						if ((GamePad.GetState(SharedData.IntToPlayerIndex(i)).IsConnected || SharedData.keyboardOnly) && this.pID(SharedData.IntToPlayerIndex(i)) != -1 &&
 							oldState[i].Buttons.Start == ButtonState.Pressed &&
 							states[i].Buttons.Start == ButtonState.Released)
 						{

@@ -309,6 +309,20 @@ namespace Puzzlix.Tests
                 Assert.Equal("Resume", game.Items[0]);
                 game.Press("Return");
                 GameDriver.WaitFor(() => game.PuzzleState == 1);
+
+                // With the pad unplugged, the keyboard's [START] goes on with a loaded game.
+                game.Press("Return");
+                GameDriver.WaitFor(() => game.State == 0);
+                game.Choose("Load Game");
+                GameDriver.WaitFor(() => game.Items[0] == "Er");
+                saved = game.Puzzle;
+                game.Press("a");
+                GameDriver.WaitFor(() => game.Puzzle != saved && game.PuzzleState == 4);
+                game.Pad.Detach();
+                game.Pad = null;
+                GameDriver.WaitFor(() => SharedData.keyboardOnly);
+                game.Press("Return");
+                GameDriver.WaitFor(() => game.PuzzleState == 1);
             }
         }
 

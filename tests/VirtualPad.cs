@@ -40,11 +40,22 @@ namespace Puzzlix.Tests
             Assert.Equal(0, SDL_JoystickSetVirtualButton(joystick, button, (byte)(down ? 1 : 0)));
         }
 
+        /// <summary>
+        /// Unplugs the pad.
+        /// </summary>
+        public void Detach()
+        {
+            Assert.Equal(0, SDL_JoystickDetachVirtual(Index));
+        }
+
         [DllImport("SDL2")]
         static extern int SDL_JoystickAttachVirtual(int type, int naxes, int nbuttons, int nhats);
 
         [DllImport("SDL2")]
         static extern IntPtr SDL_JoystickOpen(int deviceIndex);
+
+        [DllImport("SDL2")]
+        static extern int SDL_JoystickDetachVirtual(int deviceIndex);
 
         [DllImport("SDL2")]
         static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
