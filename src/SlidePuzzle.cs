@@ -683,8 +683,8 @@ namespace Puzzlix
 						if (matches == ((subDivisions * subDivisions) - 1))
 						{
 							// subDivisions - 3 is the difficulty index passed to the high-score
-							// table.
-							if (SharedData.settings.AddHighScore(puzzleID, subDivisions - 3, players[loop].playerName, (int)timeRunning))
+							// table; with no settings, no best time is kept.
+							if (SharedData.settings != null && SharedData.settings.AddHighScore(puzzleID, subDivisions - 3, players[loop].playerName, (int)timeRunning))
 							{
 								gameMessage.messageText = players[loop].playerName + " has achieved a new high score.  Press [A] to continue.";
 							}

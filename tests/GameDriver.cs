@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
@@ -42,6 +43,23 @@ namespace Puzzlix.Tests
             Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("HOME", home);
             Guide.IsTrialMode = true;
+        }
+
+        /// <summary>
+        /// Leaves the game with no settings, as while the storage selector waits for a choice. It
+        /// runs between two frames, the way MonoGame runs the GPU work of other threads.
+        /// </summary>
+        public static void NoSettingsYet()
+        {
+            Action wait = () =>
+            {
+                SharedData.settingsRes = new Task(() => { });
+                SharedData.gameSettings = null;
+                SharedData.settings = null;
+            };
+            typeof(Game).Assembly.GetType("Microsoft.Xna.Framework.Threading")
+                .GetMethod("BlockOnUIThread", BindingFlags.Static | BindingFlags.NonPublic, new[] { typeof(Action) })
+                .Invoke(null, new object[] { wait });
         }
 
         public static string SettingsFile

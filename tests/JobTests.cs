@@ -107,6 +107,15 @@ namespace Puzzlix.Tests
 
                 game.Press("a");
                 GameDriver.WaitFor(() => game.State == 0 && game.Items[0] == "Start Game");
+
+                // With no settings yet, the win is told without a best time.
+                GameDriver.NoSettingsYet();
+                game.OpenPuzzle("Easy", 1);
+                game.JoinAndBegin();
+                puzzle = game.Puzzle;
+                game.PlayToWin();
+                GameDriver.WaitFor(() => game.PuzzleState == 3);
+                Assert.Equal("Player 1 has won.  Press [A] to exit.", GameDriver.Get<Message>(puzzle, "gameMessage").messageText);
             }
         }
 
