@@ -244,8 +244,8 @@ namespace Puzzlix
             // action marks the save browser screen, which draws saves, not text.
             main.subitems.Last().subitems.Add(new MenuItem("Er", MenuAction.LoadSaved));
             main.subitems.Add(new MenuItem("Save Game", MenuAction.Save));
-            // The action None lets this item open its submenu through the None case in Update.
-            main.subitems.Add(new MenuItem("Options + Controls"));
+            // The action Options opens the submenu only once settings exist, as its rows show them.
+            main.subitems.Add(new MenuItem("Options + Controls", MenuAction.Options));
             main.subitems.Last().subitems.Add(new MenuItem("Music:  On", MenuAction.ToggleMusic));
             main.subitems.Last().subitems.Add(new MenuItem("Sounds: On", MenuAction.ToggleSFX));
             // The blank rows keep the item count and the layout height. The controls diagram is

@@ -197,6 +197,10 @@ namespace Puzzlix.Tests
             GameDriver.NewHome();
             using (GameDriver game = new GameDriver())
             {
+                GameDriver.NoSettingsYet();
+                ExpectMessage(game, "Options + Controls", "No settings file has been found.");
+                SharedData.settingsRes = null;
+                GameDriver.WaitFor(() => SharedData.settings != null);
                 game.Choose("Options + Controls");
                 GameDriver.WaitFor(() => game.Items[0] == "Music:  On" && game.Items[1] == "Sounds: On");
                 game.Press("a");
