@@ -9,7 +9,7 @@ namespace Puzzlix
     /// <summary>
     /// Template for puzzles. Should be imlemented in every new Puzzle class.
     /// </summary>
-    class PuzzleTemplate
+    class PuzzleTemplate : IDisposable
     {
         // Graphic and content
         protected ContentManager content;
@@ -56,13 +56,11 @@ namespace Puzzlix
         }
 
         /// <summary>
-        /// Destructor to dispose unmanaged resources.
+        /// Disposes the level's resources. The game calls it on its own thread when it drops the
+        /// level, so loaded content does not stay in memory until collection.
         /// </summary>
-        ~PuzzleTemplate()
+        public virtual void Dispose()
         {
-            // Runs on the finalizer thread at an unpredictable time after the level is
-            // unreachable, so loaded content stays in memory until collection, not when the level
-            // ends.
             content.Unload();
             content.Dispose();
         }

@@ -138,6 +138,9 @@ namespace Puzzlix
 
         private void RunPuzzle(SlidePuzzle puzzle)
         {
+            // A loaded game replaces the paused one.
+            if (this.puzzle != null)
+                this.puzzle.Dispose();
             gameState = 1;
             puzzle.LevelEnd += new LevelEnd(EndPuzzle);
             puzzle.Pause += new Pause(Pause);
@@ -147,6 +150,8 @@ namespace Puzzlix
         private void NewPuzzle()
         {
             // With no puzzle, Draw skips screenshot requests.
+            if (puzzle != null)
+                puzzle.Dispose();
             puzzle = null;
         }
 

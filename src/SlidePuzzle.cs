@@ -247,12 +247,13 @@ namespace Puzzlix
 			MediaPlayer.Stop();
 		}
 
-		~SlidePuzzle()
+		public override void Dispose()
 		{
 			content.Unload();
 			soundBank.Dispose();
 			waveBank.Dispose();
 			audioEngine.Dispose();
+			base.Dispose();
 		}
 
 		/// <summary>

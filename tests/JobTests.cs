@@ -107,6 +107,7 @@ namespace Puzzlix.Tests
 
                 game.Press("a");
                 GameDriver.WaitFor(() => game.State == 0 && game.Items[0] == "Start Game");
+                Assert.True(GameDriver.Get<Texture2D>(puzzle, "puzzle").IsDisposed);
 
                 // With no settings yet, the win is told without a best time.
                 GameDriver.NoSettingsYet();
