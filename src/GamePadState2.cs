@@ -43,6 +43,7 @@ namespace Puzzlix
         /// </summary>
         public GamePadState2(GamePadState2 original)
         {
+            IsConnected = original.IsConnected;
             Buttons.A = original.Buttons.A;
             Buttons.B = original.Buttons.B;
             Buttons.X = original.Buttons.X;
