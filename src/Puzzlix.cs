@@ -352,6 +352,8 @@ namespace Puzzlix
 
                 GraphicsDevice.SetRenderTarget(null);
 
+                // The full-size target is drawn into the quarter-size one and no longer needed.
+                SharedData.screenshot.Dispose();
                 SharedData.screenshot = tempScreen;
                 SharedData.ScreenshotTaken = true;
 
