@@ -74,8 +74,9 @@ namespace Puzzlix
 
                 StreamReader reader = File.OpenText(filePath);
                 XmlDocument doc = new XmlDocument();
-                doc.LoadXml(reader.ReadToEnd());
+                string text = reader.ReadToEnd();
                 reader.Close();
+                doc.LoadXml(text);
 
                 // Only children of the first top-level node are read, so the file must hold the
                 // single Root element that WriteSetting writes.
