@@ -155,6 +155,8 @@ namespace Puzzlix
 			if (SharedData.settings != null && SharedData.settings.PlayMusic)
 			{
 				MediaPlayer.Play(backgroundMusic[currentSong].track);
+				// Update waits for this track to report Playing before starting another.
+				startingSong = true;
 			}
 			// Forces Update to reseed oldState from the current pads, so a button held while
 			// resuming is not read as a fresh release.
