@@ -798,6 +798,7 @@ namespace Puzzlix
 									players[i].assigned = true;
 									players[i].player = SharedData.IntToPlayerIndex(j);
 									players[i].soundBank = this.soundBank;
+									break;
 								}
 							}
 							if (!players[i].assigned)
