@@ -655,7 +655,7 @@ namespace Puzzlix
             // Stick, d-pad and trigger moves only act on frames where this check passes, so
             // holding a direction does not step through the list every frame.
             TimeSpan ts = DateTime.Now - last;
-            if (ts.Milliseconds >= 150)
+            if (ts.TotalMilliseconds >= 150)
                 last = DateTime.Now;
 
             // Once the game is bought, the Purchase entry is removed. The selection moves up so it
@@ -743,19 +743,19 @@ namespace Puzzlix
                             {
                                 if (currentMenu.Peek().subitems[0].action != MenuAction.LoadSaved && currentMenu.Peek().subitems[0].action != MenuAction.Credits)
                                 {
-                                    if ((state[i].ThumbSticks.Left.Y >  0.1 || state[i].DPad.Up == ButtonState.Pressed) && ts.Milliseconds >= 150)
+                                    if ((state[i].ThumbSticks.Left.Y >  0.1 || state[i].DPad.Up == ButtonState.Pressed) && ts.TotalMilliseconds >= 150)
                                     {
                                         currentMenu.Peek().selItem--;
                                         if (SharedData.settings != null && SharedData.settings.PlaySound)
                                             soundBank.PlayCue("MenuBlip");  
                                     }
-                                    else if ((state[i].ThumbSticks.Left.Y < -0.1 || state[i].DPad.Down == ButtonState.Pressed) && ts.Milliseconds >= 150)
+                                    else if ((state[i].ThumbSticks.Left.Y < -0.1 || state[i].DPad.Down == ButtonState.Pressed) && ts.TotalMilliseconds >= 150)
                                     {
                                         currentMenu.Peek().selItem++;
                                         if (SharedData.settings != null && SharedData.settings.PlaySound)
                                             soundBank.PlayCue("MenuBlip");
                                     }
-                                    else if (state[i].Triggers.Right>0.1 && currentMenu.Peek().subitems.Count>=7 && ts.Milliseconds >= 150 && currentMenu.Peek().subitems[0].action != MenuAction.ToggleMusic)
+                                    else if (state[i].Triggers.Right>0.1 && currentMenu.Peek().subitems.Count>=7 && ts.TotalMilliseconds >= 150 && currentMenu.Peek().subitems[0].action != MenuAction.ToggleMusic)
                                     {
                                                 currentMenu.Peek().selItem += 3;
                                                 while (currentMenu.Peek().selItem > currentMenu.Peek().subitems.Count)
@@ -765,7 +765,7 @@ namespace Puzzlix
                                                 if(SharedData.settings!=null && SharedData.settings.PlaySound)
                                                     soundBank.PlayCue("MenuBlip");
                                     }
-                                    else if (state[i].Triggers.Left > 0.1 && currentMenu.Peek().subitems.Count>=7 && ts.Milliseconds >= 150 && currentMenu.Peek().subitems[0].action != MenuAction.ToggleMusic)
+                                    else if (state[i].Triggers.Left > 0.1 && currentMenu.Peek().subitems.Count>=7 && ts.TotalMilliseconds >= 150 && currentMenu.Peek().subitems[0].action != MenuAction.ToggleMusic)
                                     {
 
                                                 currentMenu.Peek().selItem -= 3;
@@ -1003,7 +1003,7 @@ namespace Puzzlix
                                 }
                                 else if(currentMenu.Peek().subitems[0].action != MenuAction.Credits)
                                 {
-                                    if ((state[i].ThumbSticks.Left.X > 0.1 || state[i].DPad.Right == ButtonState.Pressed) && ts.Milliseconds >= 150)
+                                    if ((state[i].ThumbSticks.Left.X > 0.1 || state[i].DPad.Right == ButtonState.Pressed) && ts.TotalMilliseconds >= 150)
                                     {
                                         savePointer++;
                                         // Left and right browse saves and wrap around both ends.
@@ -1011,7 +1011,7 @@ namespace Puzzlix
                                             savePointer -= saveGames.Count;
                                         soundBank.PlayCue("MenuBlip");
                                     }
-                                    else if ((state[i].ThumbSticks.Left.X < -0.1 || state[i].DPad.Left == ButtonState.Pressed) && ts.Milliseconds >= 150)
+                                    else if ((state[i].ThumbSticks.Left.X < -0.1 || state[i].DPad.Left == ButtonState.Pressed) && ts.TotalMilliseconds >= 150)
                                     {
                                         savePointer--;
                                         if (savePointer < 0)
