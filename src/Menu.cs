@@ -1009,14 +1009,16 @@ namespace Puzzlix
                                         // Left and right browse saves and wrap around both ends.
                                         if (savePointer >= saveGames.Count)
                                             savePointer -= saveGames.Count;
-                                        soundBank.PlayCue("MenuBlip");
+                                        if (SharedData.settings != null && SharedData.settings.PlaySound)
+                                            soundBank.PlayCue("MenuBlip");
                                     }
                                     else if ((state[i].ThumbSticks.Left.X < -0.1 || state[i].DPad.Left == ButtonState.Pressed) && ts.TotalMilliseconds >= 150)
                                     {
                                         savePointer--;
                                         if (savePointer < 0)
                                             savePointer += saveGames.Count;
-                                        soundBank.PlayCue("MenuBlip");
+                                        if (SharedData.settings != null && SharedData.settings.PlaySound)
+                                            soundBank.PlayCue("MenuBlip");
                                     }
                                     if (state[i].Buttons.A == ButtonState.Released && oldState[i].Buttons.A==ButtonState.Pressed)
                                     {
