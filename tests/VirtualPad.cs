@@ -41,7 +41,8 @@ namespace Puzzlix.Tests
         }
 
         /// <summary>
-        /// Unplugs the pad.
+        /// Unplugs the pad. Its player index is also SDL's device index while no pad has been
+        /// unplugged before it.
         /// </summary>
         public void Detach()
         {
