@@ -985,17 +985,17 @@ namespace Puzzlix
 			if (gameState == 1 || gameState == 2)
 			{
 				// Under a minute shows "N seconds"; after that "m:ss", e.g. 75 gives "1:15".
-				int leadTime = (int)timeRunning / 60;
-				int lagTime = (int)timeRunning % 60;
+				int minutes = (int)timeRunning / 60;
+				int seconds = (int)timeRunning % 60;
 				Vector2 position;
 				String timeString;
-				switch (leadTime)
+				switch (minutes)
 				{
 					case 0:
-						timeString = lagTime.ToString() + " seconds";
+						timeString = seconds.ToString() + " seconds";
 						break;
 					default:
-						timeString = leadTime.ToString() + ":" + lagTime.ToString("00");
+						timeString = minutes.ToString() + ":" + seconds.ToString("00");
 						break;
 				}
 
