@@ -427,16 +427,16 @@ namespace Puzzlix
 			int pX, pY;
 			// The round trip through Safe2DRect builds a separate array, so shuffling does not
 			// touch originalSections.
-			Rectangle[,] unSafe = RectangleFunctions.RectTo2DRect(RectangleFunctions.Safe2DRect(originalSections));
+			Rectangle[,] shuffled = RectangleFunctions.RectTo2DRect(RectangleFunctions.Safe2DRect(originalSections));
 			pX = subDivisions - 1;
 			pY = pX;
-			Randomize(ref unSafe, ref pX, ref pY);
+			Randomize(ref shuffled, ref pX, ref pY);
 
 			// Every player gets a separate array copy of the same shuffle, so all race on an
 			// identical start and moves stay per player.
 			foreach (SlideBox s in players)
 			{
-				s.sections = RectangleFunctions.RectTo2DRect(RectangleFunctions.Safe2DRect(unSafe));
+				s.sections = RectangleFunctions.RectTo2DRect(RectangleFunctions.Safe2DRect(shuffled));
 				s.pX = pX;
 				s.pY = pY;
 				// The selection starts on the hole cell.
