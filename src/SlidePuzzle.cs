@@ -918,11 +918,10 @@ namespace Puzzlix
 							j != players[playerID].pY))
 						{
 
-							int tmp = originalSectionsList.IndexOf(players[playerID].sections[i, j]);
-							tmp = tmp + 1;
-							spriteBatch.DrawString(smallFont, tmp.ToString(), new Vector2(x + (i * drawSize) + 2,
+							int number = originalSectionsList.IndexOf(players[playerID].sections[i, j]) + 1;
+							spriteBatch.DrawString(smallFont, number.ToString(), new Vector2(x + (i * drawSize) + 2,
 								y + (j * drawSize)), Color.Black);
-							spriteBatch.DrawString(smallFont, tmp.ToString(), new Vector2(x + (i * drawSize) + 4,
+							spriteBatch.DrawString(smallFont, number.ToString(), new Vector2(x + (i * drawSize) + 4,
 								y + (j * drawSize) + 2), Color.White);
 						}
 					}
@@ -939,16 +938,15 @@ namespace Puzzlix
 						if (i != subDivisions - 1 ||
 							j != subDivisions - 1)
 						{
-							int tmp = originalSectionsList.IndexOf(originalSections[i, j]);
-							tmp = tmp + 1;
+							int number = originalSectionsList.IndexOf(originalSections[i, j]) + 1;
 							if (players[playerID].numbers)
 							{
-								spriteBatch.DrawString(smallFont, tmp.ToString(), new Vector2(x + (i * drawSize) + 2,
+								spriteBatch.DrawString(smallFont, number.ToString(), new Vector2(x + (i * drawSize) + 2,
 								y + (j * drawSize)), Color.Black);
 							}
 							if (players[playerID].numbers)
 							{
-								spriteBatch.DrawString(smallFont, tmp.ToString(), new Vector2(x + (i * drawSize) + 4,
+								spriteBatch.DrawString(smallFont, number.ToString(), new Vector2(x + (i * drawSize) + 4,
 							y + (j * drawSize) + 2), Color.White);
 							}
 						}
