@@ -1095,24 +1095,24 @@ namespace Puzzlix
 				if (state.Buttons.A == ButtonState.Released &&
 					oldState.Buttons.A == ButtonState.Pressed)
 				{
-					int whole;
+					int hole;
 					if (pX == sX)
 					{
 						if (sY < pY)
 						{
 							//Player square needs to move up
-							for (whole = pY - 1; whole >= sY; whole--)
+							for (hole = pY - 1; hole >= sY; hole--)
 							{
-								sections[pX, pY] = sections[pX, whole];
-								pY = whole;
+								sections[pX, pY] = sections[pX, hole];
+								pY = hole;
 							}
 						}
 						else if (sY > pY)
 						{
-							for (whole = pY + 1; whole <= sY; whole++)
+							for (hole = pY + 1; hole <= sY; hole++)
 							{
-								sections[pX, pY] = sections[pX, whole];
-								pY = whole;
+								sections[pX, pY] = sections[pX, hole];
+								pY = hole;
 							}
 						}
 
@@ -1122,18 +1122,18 @@ namespace Puzzlix
 						if (sX < pX)
 						{
 							//Player square needs to move left
-							for (whole = pX - 1; whole >= sX; whole--)
+							for (hole = pX - 1; hole >= sX; hole--)
 							{
-								sections[pX, pY] = sections[whole, pY];
-								pX = whole;
+								sections[pX, pY] = sections[hole, pY];
+								pX = hole;
 							}
 						}
 						else if (sX > pX)
 						{
-							for (whole = pX + 1; whole <= sX; whole++)
+							for (hole = pX + 1; hole <= sX; hole++)
 							{
-								sections[pX, pY] = sections[whole, pY];
-								pX = whole;
+								sections[pX, pY] = sections[hole, pY];
+								pX = hole;
 							}
 						}
 					}
