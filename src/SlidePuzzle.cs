@@ -119,19 +119,17 @@ namespace Puzzlix
 			}
 			SaveGame s = new SaveGame();
 			s.Setup(puzzleID, subDivisions, playerCount, (int)timeRunning);
-			string player;
 			for (int i = 0; i < playerCount; i++)
 			{
 				s.Sections[i] = RectangleFunctions.Safe2DRect(players[i].sections);
 
 				s.positions[i] = new Vector4(players[i].pX, players[i].pY, players[i].sX, players[i].sY);
 				s.playerIndices[i] = players[i].player;
-				player = SharedData.GetPlayerName(PlayerIndexToInt(players[i].player));
 				// Stores a name only for signed-in players; LoadGame treats an empty name as
 				// unmatched and asks for a controller.
 				if (SharedData.signedIn[PlayerIndexToInt(players[i].player)])
 				{
-					s.playerNames[i] = player;
+					s.playerNames[i] = SharedData.GetPlayerName(PlayerIndexToInt(players[i].player));
 				}
 				else
 				{
