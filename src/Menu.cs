@@ -80,23 +80,23 @@ namespace Puzzlix
         }
         private void DoLoadPuzzle(int ID)
         {
-            int difficulty;
-            switch (this.difficulty)
+            int subDivisions;
+            switch (difficulty)
             {
                 case MenuAction.Easy:
-                    difficulty =3;
+                    subDivisions = 3;
                     break;
                 case MenuAction.Intermediate:
-                    difficulty = 4;
+                    subDivisions = 4;
                     break;
                 case MenuAction.Hard:
-                    difficulty = 5;
+                    subDivisions = 5;
                     break;
                 case MenuAction.Ultra:
-                    difficulty = 6;
+                    subDivisions = 6;
                     break;
                 default:
-                    difficulty = 3;
+                    subDivisions = 3;
                     break;
             }
             MediaPlayer.Stop();
@@ -113,7 +113,7 @@ namespace Puzzlix
                 main.subitems[main.subitems.Count - 2].subitems.Add(new MenuItem("Cancel", MenuAction.Back));
             }
             main.selItem = 0;
-            currentPuzzle = loadPuzzleHandler(ID,difficulty);
+            currentPuzzle = loadPuzzleHandler(ID, subDivisions);
             
         }
         private event NewPuzzle newPuzzleHandler;
@@ -495,22 +495,22 @@ namespace Puzzlix
             int x, y, xOffset, yOffset, size;
             Texture2D puzzle;
             HighScore current;
-            int subDivisions=0;
+            int difficultyIndex = 0;
             // The high score key uses 0 to 3 for Easy to Ultra. DoLoadPuzzle passes 3 to 6 to the
             // game instead.
             switch (difficulty)
             {
                 case MenuAction.Easy:
-                    subDivisions = 0;
+                    difficultyIndex = 0;
                     break;
                 case MenuAction.Intermediate:
-                    subDivisions = 1;
+                    difficultyIndex = 1;
                     break;
                 case MenuAction.Hard:
-                    subDivisions = 2;
+                    difficultyIndex = 2;
                     break;
                 case MenuAction.Ultra:
-                    subDivisions = 3;
+                    difficultyIndex = 3;
                     break;
             }
 
@@ -543,7 +543,7 @@ namespace Puzzlix
             if (SharedData.settings != null)
             {
                 // Picture IDs start at 1, so the key is the index plus 1.
-                current = SharedData.settings.GetHighScore(currentMenu.Peek().selItem + 1, subDivisions);
+                current = SharedData.settings.GetHighScore(currentMenu.Peek().selItem + 1, difficultyIndex);
                 if (current != null)
                 {
                     string RecordHolder = "Fastest Gamer:";
