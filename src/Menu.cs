@@ -546,11 +546,6 @@ namespace Puzzlix
                 current = SharedData.settings.GetHighScore(currentMenu.Peek().selItem + 1, difficultyIndex);
                 if (current != null)
                 {
-                    string RecordHolder = "Fastest Gamer:";
-                    if (current.GamerTag.Length > RecordHolder.Length)
-                        RecordHolder = current.GamerTag;
-                    Vector2 text;
-                    text = smallFont.MeasureString(RecordHolder);
                     xOffset = viewport.X + viewport.Width / 2;
                     xOffset -= bigw;
                     spriteBatch.DrawString(smallFont, "Fastest Gamer:", new Vector2(xOffset, yOffset), Color.White);
