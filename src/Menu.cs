@@ -390,11 +390,11 @@ namespace Puzzlix
 
             if (currentMenu.Peek().subitems[0].action == MenuAction.ToggleMusic)
             {
-                float ylocation = (viewport.Height / 2f) ;
-                ylocation += (float)viewport.Y;
-                ylocation -= (float)80;
-                float xlocation = ((float)viewport.Width / 2);
-                xlocation+=(float)viewport.X;
+                float ylocation = viewport.Height / 2f;
+                ylocation += viewport.Y;
+                ylocation -= 80;
+                float xlocation = viewport.Width / 2f;
+                xlocation += viewport.X;
                 xlocation -= 150;
                 spriteBatch.Draw(buttons, new Rectangle((int)xlocation, (int)ylocation, 300, 60), new Rectangle(0, 181, 150, 30), Color.White);
                 xlocation += 150;
