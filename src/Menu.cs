@@ -321,7 +321,7 @@ namespace Puzzlix
             if (saveGames == null)
                 return;
             float x, y, yoffset;
-            bool firstPlayer = false;
+            bool namesShown = false;
             yoffset = 0;
             x = (viewport.Width * 0.5f);
             y = SharedData.dev.Viewport.TitleSafeArea.Y + 75;
@@ -343,13 +343,13 @@ namespace Puzzlix
             {
                 if (savedGame.playerNames[i] != "")
                 {
-                    firstPlayer = true;
+                    namesShown = true;
                     textSize = smallFont.MeasureString(savedGame.playerNames[i]);
                     yoffset += textSize.Y;
                     spriteBatch.DrawString(smallFont, savedGame.playerNames[i], new Vector2(viewport.X + (viewport.Width - textSize.X) / 2, y+yoffset), Color.White);
                 }
             }
-            if (firstPlayer)
+            if (namesShown)
             {
                 textSize = smallFont.MeasureString("Players:");
                 spriteBatch.DrawString(smallFont, "Players:", new Vector2(viewport.X + (viewport.Width - textSize.X) / 2, y), Color.White);
