@@ -68,8 +68,7 @@ namespace Puzzlix
         /// </summary>
         public GamePadState2 Duplicate()
         {
-            GamePadState2 state = new GamePadState2(this);
-            return state;
+            return new GamePadState2(this);
         }
 
         public class GS2Buttons
