@@ -78,7 +78,6 @@ namespace Puzzlix
                 int count = 0;
                 int index;
 
-                count = 0;
                 for (index = 0; index < 4; index++)
                 {
                     if (GamePad.GetCapabilities(IntToPlayerIndex(index)).IsConnected == true)
