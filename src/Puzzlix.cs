@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -81,9 +80,8 @@ namespace Puzzlix
             // Create a new safe zone for the game
             viewport = GraphicsDevice.Viewport.TitleSafeArea;
 
-            this.Components.Add(new GamerServicesComponent(this));
-            // The component just added is the last one in the collection.
-            gamerservices = Components.Last() as GamerServicesComponent;
+            gamerservices = new GamerServicesComponent(this);
+            this.Components.Add(gamerservices);
 
             SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(SignedInGamer_SignedIn);
             SignedInGamer.SignedOut += new EventHandler<SignedOutEventArgs>(SignedInGamer_SignedOut);
