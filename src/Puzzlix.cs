@@ -372,11 +372,11 @@ namespace Puzzlix
                     break;
                 case 2:
                     // Centres the text inside the title-safe area.
-                    Vector2 vector = loadingFont.MeasureString("Loading, please wait...");
+                    Vector2 textSize = loadingFont.MeasureString("Loading, please wait...");
 
                     spriteBatch.DrawString(loadingFont, "Loading, please wait...",
-                        new Vector2(viewport.X + (viewport.Width - vector.X) / 2,
-                            viewport.Y + (viewport.Height - vector.Y) / 2), Color.White);
+                        new Vector2(viewport.X + (viewport.Width - textSize.X) / 2,
+                            viewport.Y + (viewport.Height - textSize.Y) / 2), Color.White);
                     break;
             }
 
