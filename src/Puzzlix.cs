@@ -106,8 +106,8 @@ namespace Puzzlix
             
             // The menu is built off the main thread so Draw can keep showing the loading text
             // meanwhile.
-            System.Threading.Thread loaded = new System.Threading.Thread(LoadMenu);
-            loaded.Start();
+            System.Threading.Thread menuLoader = new System.Threading.Thread(LoadMenu);
+            menuLoader.Start();
         }
 
         private void LoadMenu()
