@@ -679,16 +679,14 @@ namespace Puzzlix
                         for (int i = SharedData.settings.Saves.Count - 1; i >= 0; i--)
                         {
                             string filename = SharedData.settings.Saves[i];
-                            SaveGame currentsave;
                             FileStream stream = null;
-                            currentsave = new SaveGame();
                             // A file that is gone, fails to deserialize or holds no screenshot is
                             // skipped, and dropped from the settings' list so that list stays in
                             // step with saveGames. Reading then goes on with the other saves.
                             try
                             {
                                 stream = File.OpenRead(Path.Combine(container.Path, filename));
-                                currentsave = (SaveGame)serializer.Deserialize(stream);
+                                SaveGame currentsave = (SaveGame)serializer.Deserialize(stream);
                                 screenies.Add(SharedData.StringToTexture(currentsave.screenshot));
                                 saveGames.Add(currentsave);
                             }
